@@ -30,9 +30,39 @@ namespace ConsoleInterface
 		#region Native imports
 		[DllImport("kernel32.dll")]
 		private static extern bool FreeLibrary(IntPtr hModule);
+
+		[DllImport("kernel32.dll")]
+		private static extern IntPtr LoadLibrary(string lpFileName);
+
+		[DllImport("kernel32.dll")]
+		private static extern IntPtr GetProcAddress(IntPtr hModule, string lpProcName);
+
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		private unsafe delegate FConsoleSupport* GetConsoleSupportDelegate(IntPtr Module);
 		#endregion
 
 		#region Private methods
+		/// <summary>
+		/// Loads a tools DLL and asks its export GetConsoleSupport for a new native object; null when
+		/// the DLL or the export is missing.
+		/// </summary>
+		private static unsafe FConsoleSupport* LoadPlatformDLL(string DllPath)
+		{
+			IntPtr Module = LoadLibrary(DllPath);
+			if (Module == IntPtr.Zero)
+			{
+				return null;
+			}
+
+			IntPtr GetConsoleSupport = GetProcAddress(Module, "GetConsoleSupport");
+			if (GetConsoleSupport == IntPtr.Zero)
+			{
+				FreeLibrary(Module);
+				return null;
+			}
+			return Marshal.GetDelegateForFunctionPointer<GetConsoleSupportDelegate>(GetConsoleSupport)(Module);
+		}
+
 		/// <summary>
 		/// Runs a message loop for the waiting dialog on its own thread; the state must be the
 		/// ManualResetEvent the caller later sets to close it, and a null state shows nothing.
@@ -121,6 +151,7 @@ namespace ConsoleInterface
 					// Platforms capture the shared settings here, so LoadCookerSyncManifest should
 					// run before any platform is loaded.
 					mPlatforms.Add(CurrentType, new Platform(CurrentType, ConsoleSupport, mSharedSettings));
+					mPlatforms[CurrentType].EnumerateAvailableTargets();
 				}
 				else
 				{
@@ -140,19 +171,33 @@ namespace ConsoleInterface
 		/// </returns>
 		public static PlatformType LoadPlatforms(PlatformType PlatformsToLoad)
 		{
-			// The mask is threaded through each call so every failed load removes its bit. The
-			// three PC types share the same Windows DLL.
-			PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.PC, "Win32", "Windows");
-			PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.PCServer, "Win32", "Windows");
-			PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.PCConsole, "Win32", "Windows");
-			PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.Xbox360, "Xbox360", "Xbox360");
-			PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.PS3, "PS3", "PS3");
-			PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.MacOSX, "Mac", "Mac");
-			PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.IPhone, "IPhone", "IPhone");
-			PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.Android, "Android", "Android");
-			PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.NGP, "NGP", "NGP");
-			PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.WiiU, "WiiU", "WiiU");
-			return LoadPlatform(PlatformsToLoad, PlatformType.Flash, "Flash", "Flash");
+			// The "Please be patient" dialog shows on its own thread while the platforms and their
+			// targets are enumerated, and closes on its next tick once the event is set; the call
+			// returns when it has closed, so that no two dialogs run at once.
+			ManualResetEvent LifetimeEvent = new ManualResetEvent(false);
+			Thread UIThread = new Thread(EnumeratingPlatformsUIThread);
+			UIThread.Start(LifetimeEvent);
+			try
+			{
+				// The mask is threaded through each call so every failed load removes its bit. The
+				// three PC types share the same Windows DLL.
+				PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.PC, "Win32", "Windows");
+				PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.PCServer, "Win32", "Windows");
+				PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.PCConsole, "Win32", "Windows");
+				PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.Xbox360, "Xbox360", "Xbox360");
+				PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.PS3, "PS3", "PS3");
+				PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.MacOSX, "Mac", "Mac");
+				PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.IPhone, "IPhone", "IPhone");
+				PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.Android, "Android", "Android");
+				PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.NGP, "NGP", "NGP");
+				PlatformsToLoad = LoadPlatform(PlatformsToLoad, PlatformType.WiiU, "WiiU", "WiiU");
+				return LoadPlatform(PlatformsToLoad, PlatformType.Flash, "Flash", "Flash");
+			}
+			finally
+			{
+				LifetimeEvent.Set();
+				UIThread.Join();
+			}
 		}
 
 		public static unsafe void UnloadPlatform(PlatformType PlatformsToUnload, PlatformType CurrentType)
@@ -536,6 +581,17 @@ namespace ConsoleInterface
 		}
 
 		static uint[] mCRCTable;
+
+		/// <summary>
+		/// Adds the first NumBytes bytes of the buffer, from its Offset, to the running CRC.
+		/// </summary>
+		protected static void CalcCRC(Buffer Bytes, int NumBytes, ref uint CRC)
+		{
+			for (int Index = 0; Index < NumBytes; Index++)
+			{
+				CRC = (CRC << 8) ^ mCRCTable[(CRC >> 24) ^ Bytes[Index]];
+			}
+		}
 
 		#endregion
 

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using UnrealControls;
 
@@ -82,6 +83,93 @@ namespace ConsoleInterface
 		public static unsafe implicit operator void*(TargetHandle Handle)
 		{
 			return Handle.mHandle.ToPointer();
+		}
+	};
+
+	/// <summary>
+	/// The native object that a platform's tools DLL hands out: its one field points at the DLL's
+	/// function table, and each function takes the object first. Strings cross as char*.
+	/// </summary>
+	public unsafe struct FConsoleSupport
+	{
+		private IntPtr* mFunctions;
+
+		#region Native function table
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		private delegate IntPtr GetModuleDelegate(FConsoleSupport* Support);
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		private delegate void DestroyDelegate(FConsoleSupport* Support);
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		private delegate int EnumerateTargetsDelegate(FConsoleSupport* Support, IntPtr* Targets, int MaxTargets);
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		private delegate IntPtr GetTargetNameDelegate(FConsoleSupport* Support, void* Target);
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		private delegate int NeedsToCopyFileDelegate(FConsoleSupport* Support, void* Target, [MarshalAs(UnmanagedType.LPStr)] string SourceFilename, [MarshalAs(UnmanagedType.LPStr)] string DestFilename, int bReverse);
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		private delegate int CopyFileDelegate(FConsoleSupport* Support, void* Target, [MarshalAs(UnmanagedType.LPStr)] string SourceFilename, [MarshalAs(UnmanagedType.LPStr)] string DestFilename);
+
+		private T Function<T>(int Index)
+		{
+			return Marshal.GetDelegateForFunctionPointer<T>(mFunctions[Index]);
+		}
+		#endregion
+
+		/// <summary>
+		/// The handle of the module that made this object.
+		/// </summary>
+		public IntPtr GetModule()
+		{
+			fixed (FConsoleSupport* This = &this)
+			{
+				return Function<GetModuleDelegate>(0)(This);
+			}
+		}
+
+		/// <summary>
+		/// Frees the native object; it must not be used afterwards.
+		/// </summary>
+		public void Destroy()
+		{
+			fixed (FConsoleSupport* This = &this)
+			{
+				Function<DestroyDelegate>(1)(This);
+			}
+		}
+
+		/// <summary>
+		/// Looks for targets again, writes at most MaxTargets handles and returns how many there are.
+		/// A handle stays valid until the object is destroyed.
+		/// </summary>
+		public int EnumerateTargets(IntPtr* Targets, int MaxTargets)
+		{
+			fixed (FConsoleSupport* This = &this)
+			{
+				return Function<EnumerateTargetsDelegate>(2)(This, Targets, MaxTargets);
+			}
+		}
+
+		public string GetTargetName(TargetHandle Target)
+		{
+			fixed (FConsoleSupport* This = &this)
+			{
+				return Marshal.PtrToStringAnsi(Function<GetTargetNameDelegate>(3)(This, Target));
+			}
+		}
+
+		public bool NeedsToCopyFile(TargetHandle Target, string SourceFilename, string DestFilename, bool bReverse)
+		{
+			fixed (FConsoleSupport* This = &this)
+			{
+				return Function<NeedsToCopyFileDelegate>(4)(This, Target, SourceFilename, DestFilename, bReverse ? 1 : 0) != 0;
+			}
+		}
+
+		public bool CopyFile(TargetHandle Target, string SourceFilename, string DestFilename)
+		{
+			fixed (FConsoleSupport* This = &this)
+			{
+				return Function<CopyFileDelegate>(5)(This, Target, SourceFilename, DestFilename) != 0;
+			}
 		}
 	};
 }

@@ -74,6 +74,14 @@ namespace ConsoleInterface
             }
         }
 
+        internal unsafe IntPtr Module
+        {
+            get
+            {
+                return this.ConsoleSupport->GetModule();
+            }
+        }
+
         internal unsafe Platform(PlatformType PlatType, FConsoleSupport* Support, SharedSettings Shared)
         {
             this.mTargetEnumerationCount = 0;
@@ -102,6 +110,35 @@ namespace ConsoleInterface
             separatorIndex++;
             Path = FullName.Substring(0, separatorIndex);
             Pattern = FullName.Substring(separatorIndex);
+        }
+
+        /// <summary>
+        /// Adds the files of each group for this platform, and with SyncTags only the groups
+        /// tagged with one of them.
+        /// </summary>
+        private void ProcessFileGroups(List<TOCInfo> TOC, FileGroup[] FileGroups, TOCSettings BuildSettings, Tag[] SyncTags, List<string> NotPlatforms, List<string> NotLanguages, List<string> NotGames, List<string> NotTextureExtensions, string Language, string[] TexExtensions)
+        {
+            foreach (var group in FileGroups)
+            {
+                var bTagged = SyncTags == null;
+                if (SyncTags != null)
+                {
+                    foreach (var tag in SyncTags)
+                    {
+                        bTagged |= string.Equals(tag.Name, group.Tag, StringComparison.OrdinalIgnoreCase);
+                    }
+                }
+                if (bTagged && this.IsMatchingPlatform(group))
+                {
+                    foreach (var fileSet in group.Files)
+                    {
+                        var path = "";
+                        string pattern = null;
+                        this.GetPathAndPattern(fileSet.Path, ref path, ref pattern);
+                        this.TocIncludeFiles(TOC, BuildSettings, path, pattern, fileSet, group, NotPlatforms, NotLanguages, NotGames, NotTextureExtensions, Language, TexExtensions);
+                    }
+                }
+            }
         }
 
         private List<TOCInfo> TocBuild(string TOCName, TOCSettings BuildSettings, Tag[] SyncTags, string Language)
@@ -198,7 +235,7 @@ namespace ConsoleInterface
             }
 
             var GameData = string.Format(@"{0}\", BuildSettings.GameName);
-            var ProjectRoot = Path.GetFullPath("..");
+            var ProjectRoot = Path.GetFullPath("..").Replace('/', '\\');
             var GameFull = Path.Combine(ProjectRoot, GameData);
 
             try
@@ -1430,6 +1467,87 @@ namespace ConsoleInterface
                 result = false;
             }
             return result;
+        }
+
+        /// <summary>
+        /// Syncs the TOCs' sync entries to each target named in TargetsToSync; a name that no
+        /// target has fails the sync, and the other targets are still synced.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        private bool TargetSync(TOCSettings BuildSettings, List<List<TOCInfo>> TOCList)
+        {
+            var result = true;
+            BuildSettings.WriteLine(Color.Green, "[SYNCING WITH TARGETS STARTED]");
+            foreach (var targetName in BuildSettings.TargetsToSync)
+            {
+                PlatformTarget target = null;
+                foreach (var current in this.mTargets.Values)
+                {
+                    if (current.Name.Equals(targetName, StringComparison.OrdinalIgnoreCase))
+                    {
+                        target = current;
+                    }
+                }
+                if (target == null)
+                {
+                    BuildSettings.WriteLine(Color.Red, "Error: Failed to find target '{0}'", new object[]
+                    {
+                        targetName
+                    });
+                    result = false;
+                    continue;
+                }
+                target.InitializeSyncing();
+                foreach (var toc in TOCList)
+                {
+                    foreach (var info in toc)
+                    {
+                        if (info.bIsForSync)
+                        {
+                            target.Sync(BuildSettings, info);
+                        }
+                    }
+                }
+            }
+            BuildSettings.WriteLine(Color.Green, "[SYNCING WITH TARGETS FINISHED]");
+            return result;
+        }
+
+        /// <summary>
+        /// Asks the tools DLL for its targets and adds each one not listed yet, by name.
+        /// </summary>
+        internal unsafe void EnumerateAvailableTargets()
+        {
+            var handles = new IntPtr[this.ConsoleSupport->EnumerateTargets(null, 0)];
+            int count;
+            fixed (IntPtr* handlePtr = handles)
+            {
+                count = Math.Min(handles.Length, this.ConsoleSupport->EnumerateTargets(handlePtr, handles.Length));
+            }
+            for (var i = 0; i < count; i++)
+            {
+                var target = new PlatformTarget(new TargetHandle(handles[i]), this);
+                if (!this.mTargets.ContainsKey(target.Name))
+                {
+                    this.mTargets.Add(target.Name, target);
+                }
+            }
+            this.mTargetEnumerationCount++;
+        }
+
+        private void ReleaseManagedResources()
+        {
+            this.mTargets.Clear();
+            this.ReleaseNativeResources();
+        }
+
+        private unsafe void ReleaseNativeResources()
+        {
+            if (this.mConsoleSupport != null)
+            {
+                this.mConsoleSupport->Destroy();
+                this.mConsoleSupport = null;
+            }
         }
 
         [HandleProcessCorruptedStateExceptions]

@@ -32,6 +32,11 @@ namespace ConsoleInterface
 			}
 		}
 
+		public unsafe string Name
+		{
+			get { return mOwner.ConsoleSupport->GetTargetName(mHandle); }
+		}
+
 		public Platform ParentPlatform
 		{
 			get	{ return mOwner; }
@@ -98,7 +103,9 @@ namespace ConsoleInterface
 		/// </summary>
 		public void Sync(TOCSettings BuildSettings, TOCInfo Entry)
 		{
-			String TargetFileName = Path.Combine(BuildSettings.TargetBaseDirectory, Entry.FileName);
+			// remove '..', as PcCopyFiles does, so that a target gets the layout that a folder gets
+			String FileName = Entry.FileName.StartsWith(@"..\") ? Entry.FileName.Substring(3) : Entry.FileName;
+			String TargetFileName = Path.Combine(BuildSettings.TargetBaseDirectory, FileName);
 
 			if (BuildSettings.Force || NeedsToCopyFile(Entry.FileName, TargetFileName, false))
 			{
@@ -124,6 +131,20 @@ namespace ConsoleInterface
 					BuildSettings.WriteLine(Color.Blue, "Would copy {0} to {1}: {2}", Entry.FileName, Name, TargetFileName);
 				}
 			}
+		}
+
+		/// <summary>
+		/// Asks the tools DLL whether the file differs on this target; bReverse compares the other
+		/// way round, from the target to the PC.
+		/// </summary>
+		public unsafe bool NeedsToCopyFile(string SourceFilename, string DestFilename, bool bReverse)
+		{
+			return mOwner.ConsoleSupport->NeedsToCopyFile(mHandle, SourceFilename, DestFilename, bReverse);
+		}
+
+		public unsafe bool CopyFileToTarget(string SourceFilename, string DestFilename)
+		{
+			return mOwner.ConsoleSupport->CopyFile(mHandle, SourceFilename, DestFilename);
 		}
 
 		/// <summary>
