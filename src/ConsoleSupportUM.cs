@@ -535,6 +535,8 @@ namespace ConsoleInterface
 
 		private Socket mSocket;
 
+		private IAsyncResult mLastAsyncSend;
+
 		static BufferPoolMgr mBufferPoolMgr = new BufferPoolMgr();
 
 		void OnSend(IAsyncResult Result)
@@ -549,6 +551,18 @@ namespace ConsoleInterface
 			if (buffer.Release() == 0)
 			{
 				mBufferPoolMgr.ReturnBuffer(buffer);
+			}
+		}
+
+		/// <summary>
+		/// Waits for the last asynchronous send, so that the bytes leave in the order that they are
+		/// sent: one send at a time may be under way on a socket.
+		/// </summary>
+		void WaitForAsyncSend()
+		{
+			if (mLastAsyncSend != null)
+			{
+				mLastAsyncSend.AsyncWaitHandle.WaitOne();
 			}
 		}
 
@@ -641,6 +655,7 @@ namespace ConsoleInterface
 				return false;
 			}
 
+			WaitForAsyncSend();
 			// A short blocking send is treated as failure; there is no retry for the remaining
 			// bytes.
 			if (mSocket.Send(Bytes) != Bytes.Length)
@@ -659,7 +674,8 @@ namespace ConsoleInterface
 			}
 			// Returns before the send completes; OnSend later releases the buffer reference the
 			// caller took.
-			mSocket.BeginSend(Bytes.Array, Bytes.Offset, NumBytes, SocketFlags.None, new AsyncCallback(OnSend), Bytes);
+			WaitForAsyncSend();
+			mLastAsyncSend = mSocket.BeginSend(Bytes.Array, Bytes.Offset, NumBytes, SocketFlags.None, new AsyncCallback(OnSend), Bytes);
 			return true;
 		}
 
@@ -821,13 +837,16 @@ namespace ConsoleInterface
 							FileSize -= NumBytesToSend;
 							CalcCRC(buffer, NumBytesToSend, ref ItemFileCRC);
 
+							// The references are taken before any send starts, so a completion
+							// that fires at once cannot drop the count to zero while other
+							// connections still need the buffer.
+							foreach (SyncFileSocket Connection in Connections)
+							{
+								buffer.AddRef();
+							}
 							foreach (SyncFileSocket Connection in Connections)
 							{   
 								CurrConnection = Connection;
-								// The reference is taken before the send starts, so a completion
-								// that fires at once cannot drop the count to zero while other
-								// connections still need the buffer.
-								buffer.AddRef();
 								CurrConnection.SendBytesAsync(buffer, NumBytesToSend);
 							}
 						}

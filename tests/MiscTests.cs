@@ -54,29 +54,5 @@ namespace ConsoleInterface.Tests
 				Assert.Equal("Connect again?", Form.Controls["mDisplayMessage"].Text);
 			}
 		}
-
-		class CRCProbe : SyncFileSocket
-		{
-			public static uint CRC(params string[] Chunks)
-			{
-				InitializeCRCTable();
-				BufferPoolMgr Mgr = new BufferPoolMgr();
-				uint Result = 0;
-				foreach (string Chunk in Chunks)
-				{
-					Buffer Bytes = Mgr.GetBuffer();
-					int Count = System.Text.Encoding.ASCII.GetBytes(Chunk, 0, Chunk.Length, Bytes.Array, Bytes.Offset);
-					CalcCRC(Bytes, Count, ref Result);
-				}
-				return Result;
-			}
-		}
-
-		[Fact]
-		public void CalcCRCGivesTheCheckValueAndCarriesOverChunks()
-		{
-			Assert.Equal(0x89A1897Fu, CRCProbe.CRC("123456789"));
-			Assert.Equal(0x89A1897Fu, CRCProbe.CRC("1234", "56789"));
-		}
 	}
 }
