@@ -1486,6 +1486,7 @@ namespace ConsoleInterface
                     if (current.Name.Equals(targetName, StringComparison.OrdinalIgnoreCase))
                     {
                         target = current;
+                        break;
                     }
                 }
                 if (target == null)
