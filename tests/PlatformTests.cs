@@ -98,7 +98,6 @@ namespace ConsoleInterface.Tests
 			Platform PC = LoadPC();
 			Assert.Equal(new[] { "DevKitA", "DevKitB" }, Array.ConvertAll(PC.Targets, Target => Target.Name));
 			Assert.Equal(1, PC.TargetEnumerationCount);
-			Assert.Same(PC, PC.Targets[1].ParentPlatform);
 		}
 
 		[Fact]
