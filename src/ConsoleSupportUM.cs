@@ -831,6 +831,7 @@ namespace ConsoleInterface
 							if (NumBytesToSend == 0)
 							{
 								// end of file
+								mBufferPoolMgr.ReturnBuffer(buffer);
 								break;
 							}
 
@@ -847,7 +848,11 @@ namespace ConsoleInterface
 							foreach (SyncFileSocket Connection in Connections)
 							{   
 								CurrConnection = Connection;
-								CurrConnection.SendBytesAsync(buffer, NumBytesToSend);
+								// A send that does not start gets no completion to release its reference.
+								if (!CurrConnection.SendBytesAsync(buffer, NumBytesToSend) && buffer.Release() == 0)
+								{
+									mBufferPoolMgr.ReturnBuffer(buffer);
+								}
 							}
 						}
 						foreach (SyncFileSocket Connection in Connections)
@@ -859,8 +864,11 @@ namespace ConsoleInterface
 						}
 					}
 				}
-				catch (Exception)
+				catch (Exception Ex)
 				{
+					// A file that can't be read or sent stops the sync: the receivers would otherwise
+					// be left with a partial file and no checksum.
+					throw new IOException("Failed to sync " + TOCItem.FileName, Ex);
 				}
 			}
 		}

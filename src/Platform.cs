@@ -682,7 +682,7 @@ namespace ConsoleInterface
                     }
                     var info = new FileInfo(fileName);
                     // The TOC file itself gets no CRC, since it is rewritten after hashing.
-                    if (info.Name.Equals(TOCFilename))
+                    if (info.Name.Equals(TOCFilename, StringComparison.OrdinalIgnoreCase))
                     {
                         current.CRC = "0";
                     }
@@ -848,10 +848,9 @@ namespace ConsoleInterface
             // The second pass runs even if the first fails, and the two results are ANDed.
             result = (this.PcCopyFiles(BuildSettings, targetPaths, TOCList, true, ref numBytes) & bInitialResult);
             result &= this.PcCopyFiles(BuildSettings, targetPaths, TOCList, false, ref numBytes);
-            // numBytes counts one copy of the data, so it is multiplied by the number of targets.
-            // The constant is 1/2^30, so the result is in GiB. Example: 2 targets × 536870912
-            // bytes = 1.00 GB.
-            long totalBytes = targetPaths.Count * numBytes;
+            // PcCopyFiles already counts the data once for each target path. The constant is
+            // 1/2^30, so the result is in GiB. Example: 2 targets × 536870912 bytes = 1.00 GB.
+            long totalBytes = numBytes;
             TimeSpan elapsed = DateTime.UtcNow.Subtract(startTime);
             object[] obj = new object[]
             {
@@ -1099,9 +1098,6 @@ namespace ConsoleInterface
                         }
                         catch (Exception ex2)
                         {
-                            // Any failed attempt marks the whole copy as failed, even if a later
-                            // retry succeeds.
-                            result = false;
                             ++copyAttempts;
                             string message = "Unspecified";
                             try
@@ -1157,9 +1153,8 @@ namespace ConsoleInterface
                 if (BuildSettings.VerifyCopy && result)
                 {
                     dstFile.Refresh();
-                    // Only the first test can see the file, because Exists is not refreshed inside
-                    // the loop. A missing file therefore uses all 5 attempts with no delay between
-                    // them.
+                    // A file not yet visible, as on a network share, is looked for again a minute
+                    // later, up to 5 times.
                     while (readAttempts < 5)
                     {
                         if (dstFile.Exists)
@@ -1171,6 +1166,8 @@ namespace ConsoleInterface
                         {
                             BuildSettings.WriteLine(Color.Orange, "=> NETWORK READ ERROR\r\n");
                         }
+                        Thread.Sleep(60000);
+                        dstFile.Refresh();
                     }
                     if (readAttempts < 5)
                     {
@@ -1196,8 +1193,6 @@ namespace ConsoleInterface
                     else
                     {
                         CRCMismatchedFiles.Add("Error: Missing file '" + DestPath + "'");
-                        // The text says 60 seconds apart, but these read attempts have no delay
-                        // between them.
                         BuildSettings.WriteLine(Color.Red, "==> NETWORK READ ERROR: Failed to read '{0}' after {1} retries 60 seconds apart.", new object[]
                         {
                             dstFile.Name,
@@ -1255,10 +1250,11 @@ namespace ConsoleInterface
             if (0 < FileName.Length)
             {
                 // Wildcard match: each literal part between '*'s must occur in order, anchored at
-                // the current position. After a match charIndex jumps to the last character of the
-                // part and the ++ below moves past it. Example: "a*b" on "axb" matches 'a' at 0,
-                // then scans to 'b' at 2, leaving partIndex == partCount.
-                while (partIndex < partCount)
+                // the current position; without a leading '*' the first part must start the name.
+                // After a match charIndex jumps to the last character of the part and the ++ below
+                // moves past it. Example: "a*b" on "axb" matches 'a' at 0, then scans to 'b' at 2,
+                // leaving partIndex == partCount.
+                while (partIndex < partCount && (bLeadingWildcard || partIndex > 0 || charIndex == 0))
                 {
                     if (char.ToLowerInvariant(FileName[charIndex]) == char.ToLowerInvariant(parts[partIndex][0]) && FileName.IndexOf(parts[partIndex], charIndex, StringComparison.OrdinalIgnoreCase) == charIndex)
                     {
@@ -1309,7 +1305,7 @@ namespace ConsoleInterface
                     int charIndex = 0;
                     if (0 < segment.Length)
                     {
-                        while (partIndex < partCount)
+                        while (partIndex < partCount && (bLeadingWildcard || partIndex > 0 || charIndex == 0))
                         {
                             if (char.ToLowerInvariant(segment[charIndex]) == char.ToLowerInvariant(parts[partIndex][0]) && segment.IndexOf(parts[partIndex], charIndex, StringComparison.OrdinalIgnoreCase) == charIndex)
                             {

@@ -119,6 +119,11 @@ namespace ConsoleInterface.Tests
 						Assert.Equal(CRCProbe.CRC(File.Value, 2048), Reader.ReadUInt32());
 					}
 				}
+
+				// A file that can't be read stops the sync with an error that names it.
+				TOC = new List<TOCInfo> { new TOCInfo(@"..\ExampleGame\Stream\none.bin", "0", DateTime.UtcNow, 0, 0, null) };
+				IOException Error = Assert.Throws<IOException>(() => SyncFileSocket.SyncFiles(TOC, Clients));
+				Assert.Contains("none.bin", Error.Message);
 			}
 			finally
 			{

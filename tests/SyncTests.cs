@@ -32,6 +32,25 @@ namespace ConsoleInterface.Tests
 			Assert.True(PC.TargetSync(Settings));
 			Assert.Empty(Lines("Copying"));
 			Assert.Contains(@"Would copy ..\ExampleGame\Config\A.ini to " + Dest + @"\Root/ExampleGame\Config\A.ini", Lines("Would copy"));
+
+			// A copy that fails once (its source is away) and succeeds on its retry, 30 seconds later,
+			// does not fail the sync.
+			Dest = Path.Combine(Root, "..", "RetryDest");
+			string Source = Path.Combine(Game, "Config", "A.ini");
+			Settings = new TOCSettings((Sender, Args) =>
+			{
+				if (Args.Message.StartsWith(@"Copying ..\ExampleGame\Config\A.ini"))
+				{
+					File.Move(Source, Source + ".away");
+				}
+				else if (Args.Message.StartsWith("=> NETWORK WRITE ERROR"))
+				{
+					File.Move(Source + ".away", Source);
+				}
+			});
+			Settings.DestinationPaths.Add(Dest);
+			Assert.True(PC.TargetSync(Settings));
+			Assert.Equal(GameFiles, Files(Path.Combine(Dest, "Root")));
 		}
 
 		[Fact]

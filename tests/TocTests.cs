@@ -30,6 +30,15 @@ namespace ConsoleInterface.Tests
 			string[] Lines = File.ReadAllLines(Path.Combine(Game, "PCTOC.txt"));
 			Assert.Contains(@"3 0 ..\ExampleGame\Config\A.ini " + MD5("[A]"), Lines);
 			Assert.Equal(@"0 0 ..\ExampleGame\PCTOC.txt 0", Lines[Lines.Length - 1]);
+
+			// Names are upper-cased for a case-sensitive target, and the TOC file there still gets no CRC.
+			string UpperGame = Path.Combine(Root, "EXAMPLEGAME");
+			Directory.CreateDirectory(UpperGame);
+			File.WriteAllText(Path.Combine(UpperGame, "PCTOC.TXT"), "stale");
+			Settings.bCaseSensitiveFileSystem = true;
+			TOC = PC.GenerateTOC(null, Settings, "INT");
+			Directory.Delete(UpperGame, true);
+			Assert.Equal("0", TOC.Find(Info => Info.FileName == @"..\EXAMPLEGAME\PCTOC.TXT").CRC);
 		}
 
 		static string MD5(string Text)
@@ -66,7 +75,15 @@ namespace ConsoleInterface.Tests
 			TOCSettings Settings = NewSettings();
 			Settings.GenericVars["Movies"] = "Movies";
 			FileSet Set = new FileSet { Path = @"%GAME%\%MOVIES%\*.bik", bIsRecursive = true };
-			Set.FileFilters = new[] { new FileFilter { Name = "Low", bIsForFilename = false, bIsForDirectory = true } };
+			// A filter with no leading '*' matches only at the start of the name.
+			Set.FileFilters = new[]
+			{
+				new FileFilter { Name = "Low", bIsForFilename = false, bIsForDirectory = true },
+				new FileFilter { Name = "Lo*", bIsForFilename = false, bIsForDirectory = true },
+				new FileFilter { Name = "ma*", bIsForFilename = true, bIsForDirectory = false },
+			};
+			WriteGameFile("Movies/Slow/s.bik", "slow");
+			WriteGameFile("Movies/drama.bik", "drama");
 			Settings.GameOptions.FileGroups = new[]
 			{
 				new FileGroup { Files = new[] { Set } },
@@ -79,6 +96,8 @@ namespace ConsoleInterface.Tests
 			TOC = PC.GenerateTOC(null, Settings, "INT");
 			Assert.Contains(@"..\ExampleGame\Movies\intro.bik", Names(TOC));
 			Assert.DoesNotContain(@"..\ExampleGame\Movies\Low\intro.bik", Names(TOC));
+			Assert.Contains(@"..\ExampleGame\Movies\Slow\s.bik", Names(TOC));
+			Assert.Contains(@"..\ExampleGame\Movies\drama.bik", Names(TOC));
 		}
 
 		[Fact]
