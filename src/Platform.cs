@@ -147,11 +147,7 @@ namespace ConsoleInterface
             {
                 throw new ArgumentNullException("BuildSettings");
             }
-            object[] args;
-            BuildSettings.WriteLine(Color.Black, "Generating {0}...", new object[]
-            {
-                TOCName
-            });
+            BuildSettings.WriteLine(Color.Black, "Generating {0}...", TOCName);
             List<TOCInfo> toc = new List<TOCInfo>();
             List<string> notPlatforms = new List<string>();
             List<string> notLanguages = new List<string>();
@@ -194,10 +190,9 @@ namespace ConsoleInterface
             {
                 TextureExtensionDescription textureExtensionDescription = knownTextureExtensions[i];
                 bool bFound = false;
-                string[] extensions = texExtensions;
-                for (int j = 0; j < extensions.Length; j++)
+                for (int j = 0; j < texExtensions.Length; j++)
                 {
-                    string extension = extensions[j];
+                    string extension = texExtensions[j];
                     if (textureExtensionDescription.Name.Equals(extension, StringComparison.OrdinalIgnoreCase))
                     {
                         bFound = true;
@@ -255,13 +250,8 @@ namespace ConsoleInterface
                 Console.WriteLine(error);
             }
 
-            float seconds = (float)(Environment.TickCount - tickCount) / 1000f;
-            args = new object[]
-            {
-                TOCName,
-                seconds.ToString()
-            };
-            BuildSettings.WriteLine(Color.Black, "Generating {0} took {1} seconds.", args);
+            float seconds = (Environment.TickCount - tickCount) / 1000f;
+            BuildSettings.WriteLine(Color.Black, "Generating {0} took {1} seconds.", TOCName, seconds.ToString());
             return toc;
         }
 
@@ -306,17 +296,15 @@ namespace ConsoleInterface
             }
             if (SrcFile.Exists)
             {
-                var lastWriteTimeUtc = SrcFile.LastWriteTimeUtc;
                 // Length is cast to int, so files of 2 GB or more overflow. A missing file is
                 // still listed with size 0 and the current time.
-                TOC.Add(new TOCInfo(tocFileName, "0", lastWriteTimeUtc, (int)SrcFile.Length, uncompressedSize, Group));
+                TOC.Add(new TOCInfo(tocFileName, "0", SrcFile.LastWriteTimeUtc, (int)SrcFile.Length, uncompressedSize, Group));
             }
             else
             {
                 // A file that does not exist yet, such as the TOC on its first generation, is
                 // still listed so the TOC contains an entry for itself.
-                DateTime utcNow = DateTime.UtcNow;
-                TOC.Add(new TOCInfo(tocFileName, "0", utcNow, 0, uncompressedSize, Group));
+                TOC.Add(new TOCInfo(tocFileName, "0", DateTime.UtcNow, 0, uncompressedSize, Group));
             }
         }
 
@@ -581,9 +569,8 @@ namespace ConsoleInterface
             if (Str != null)
             {
                 Str = Str.Replace("%GAME%", BuildSettings.GameName);
-                var withPlatform = Str.Replace("%PLATFORM%", this.mType.ToString());
-                Str = withPlatform;
-                Str = withPlatform.Replace("%LANGUAGE%", Language);
+                Str = Str.Replace("%PLATFORM%", this.mType.ToString());
+                Str = Str.Replace("%LANGUAGE%", Language);
                 var genericVars = BuildSettings.GenericVars;
                 if (genericVars != null)
                 {
@@ -667,7 +654,7 @@ namespace ConsoleInterface
         private void TocGenerateCRC(List<TOCInfo> TOC, string TOCFilename, TOCSettings BuildSettings)
         {
             BuildSettings.WriteLine(Color.Green, "[GENERATING CRC STARTED]");
-            DateTime utcNow = DateTime.UtcNow;
+            DateTime startTime = DateTime.UtcNow;
             foreach (var current in TOC)
             {
                 // Only entries still at "0" are hashed, so CRCs carried over by TocMerge are kept.
@@ -697,21 +684,12 @@ namespace ConsoleInterface
                         {
                             current.CRC = "0";
                         }
-                        BuildSettings.WriteLine(Color.Black, "\t... {0}", new object[]
-                        {
-                            current.CRC
-                        });
+                        BuildSettings.WriteLine(Color.Black, "\t... {0}", current.CRC);
                     }
                 }
             }
-            DateTime now = DateTime.UtcNow;
-            TimeSpan timeSpan = now.Subtract(utcNow);
-            object[] args = new object[]
-            {
-                timeSpan.Minutes.ToString(),
-                timeSpan.Seconds.ToString("D2")
-            };
-            BuildSettings.WriteLine(Color.Green, "Operation took {0}:{1}", args);
+            TimeSpan elapsed = DateTime.UtcNow.Subtract(startTime);
+            BuildSettings.WriteLine(Color.Green, "Operation took {0}:{1}", elapsed.Minutes.ToString(), elapsed.Seconds.ToString("D2"));
             BuildSettings.WriteLine(Color.Green, "[GENERATING CRC FINISHED]");
         }
 
@@ -735,13 +713,7 @@ namespace ConsoleInterface
                         {
                             if (current.CRC != null)
                             {
-                                streamWriter.WriteLine("{0} {1} {2} {3}", new object[]
-                                {
-                                    current.Size,
-                                    current.CompressedSize,
-                                    current.FileName,
-                                    current.CRC
-                                });
+                                streamWriter.WriteLine("{0} {1} {2} {3}", current.Size, current.CompressedSize, current.FileName, current.CRC);
                             }
                             else
                             {
@@ -787,18 +759,12 @@ namespace ConsoleInterface
                 {
                     if (BuildSettings.NoSync)
                     {
-                        BuildSettings.WriteLine(Color.Black, "Would create directory: '{0}'", new object[]
-                        {
-                            destinationPath
-                        });
+                        BuildSettings.WriteLine(Color.Black, "Would create directory: '{0}'", destinationPath);
                         result = true;
                     }
                     else
                     {
-                        BuildSettings.WriteLine(Color.Black, "Creating directory: '{0}'", new object[]
-                        {
-                            destinationPath
-                        });
+                        BuildSettings.WriteLine(Color.Black, "Creating directory: '{0}'", destinationPath);
                         try
                         {
                             info.Create();
@@ -833,8 +799,6 @@ namespace ConsoleInterface
         [return: MarshalAs(UnmanagedType.U1)]
         private bool PcSync(List<List<TOCInfo>> TOCList, TOCSettings BuildSettings)
         {
-            var bInitialResult = true;
-
             List<string> targetPaths = new List<string>();
             bool result = this.PcInit(BuildSettings, targetPaths);
             if (!result)
@@ -846,26 +810,15 @@ namespace ConsoleInterface
             DateTime startTime = DateTime.UtcNow;
             long numBytes = 0L;
             // The second pass runs even if the first fails, and the two results are ANDed.
-            result = (this.PcCopyFiles(BuildSettings, targetPaths, TOCList, true, ref numBytes) & bInitialResult);
+            result = this.PcCopyFiles(BuildSettings, targetPaths, TOCList, true, ref numBytes);
             result &= this.PcCopyFiles(BuildSettings, targetPaths, TOCList, false, ref numBytes);
+            TimeSpan elapsed = DateTime.UtcNow.Subtract(startTime);
             // PcCopyFiles already counts the data once for each target path. The constant is
             // 1/2^30, so the result is in GiB. Example: 2 targets × 536870912 bytes = 1.00 GB.
-            long totalBytes = numBytes;
-            TimeSpan elapsed = DateTime.UtcNow.Subtract(startTime);
-            object[] obj = new object[]
-            {
-                (totalBytes * 9.313225746154785E-10).ToString("0.00"),
-                (elapsed.Minutes).ToString(),
-                (elapsed.Seconds).ToString("D2")
-            };
-            BuildSettings.WriteLine(Color.Black, "\r\nOperation synced {0} GB taking {1}:{2}", obj);
+            BuildSettings.WriteLine(Color.Black, "\r\nOperation synced {0} GB taking {1}:{2}", (numBytes * 9.313225746154785E-10).ToString("0.00"), elapsed.Minutes.ToString(), elapsed.Seconds.ToString("D2"));
             if (BuildSettings.VerboseOutput)
             {
-                BuildSettings.WriteLine(Color.Black, "[PERFCOUNTER] {0}PCSyncBytes {1}", new object[]
-                {
-                    BuildSettings.GameName,
-                    totalBytes.ToString()
-                });
+                BuildSettings.WriteLine(Color.Black, "[PERFCOUNTER] {0}PCSyncBytes {1}", BuildSettings.GameName, numBytes.ToString());
             }
             BuildSettings.WriteLine(Color.Green, "[SYNCING WITH FOLDERS FINISHED]");
             return result;
@@ -878,12 +831,7 @@ namespace ConsoleInterface
             {
                 if (BuildSettings.VerboseOutput)
                 {
-                    BuildSettings.WriteLine(Color.Green, string.Concat(new string[]
-                    {
-                        "Source file: '",
-                        SrcFile.ToString(),
-                        "' does not exist (do not copy)"
-                    }));
+                    BuildSettings.WriteLine(Color.Green, "Source file: '" + SrcFile.ToString() + "' does not exist (do not copy)");
                 }
                 return false;
             }
@@ -891,12 +839,7 @@ namespace ConsoleInterface
             {
                 if (BuildSettings.VerboseOutput)
                 {
-                    BuildSettings.WriteLine(Color.Green, string.Concat(new string[]
-                    {
-                        "'",
-                        DstFile.ToString(),
-                        "' force copying (copy)"
-                    }));
+                    BuildSettings.WriteLine(Color.Green, "'" + DstFile.ToString() + "' force copying (copy)");
                 }
                 return true;
             }
@@ -904,12 +847,7 @@ namespace ConsoleInterface
             {
                 if (BuildSettings.VerboseOutput)
                 {
-                    BuildSettings.WriteLine(Color.Green, string.Concat(new string[]
-                    {
-                        "Dest file: '",
-                        DstFile.ToString(),
-                        " does not exist (copy)"
-                    }));
+                    BuildSettings.WriteLine(Color.Green, "Dest file: '" + DstFile.ToString() + " does not exist (copy)");
                 }
                 return true;
             }
@@ -917,39 +855,21 @@ namespace ConsoleInterface
             {
                 if (BuildSettings.VerboseOutput)
                 {
-                    BuildSettings.WriteLine(Color.Green, string.Concat(new string[]
-                    {
-                        "'",
-                        DstFile.ToString(),
-                        "' is a different size (copy)"
-                    }));
+                    BuildSettings.WriteLine(Color.Green, "'" + DstFile.ToString() + "' is a different size (copy)");
                 }
                 return true;
             }
-            var lastWriteTimeUtc = SrcFile.LastWriteTimeUtc;
-            if (DateTime.Compare(DstFile.LastWriteTimeUtc, lastWriteTimeUtc) < 0)
+            if (DateTime.Compare(DstFile.LastWriteTimeUtc, SrcFile.LastWriteTimeUtc) < 0)
             {
                 if (BuildSettings.VerboseOutput)
                 {
-                    BuildSettings.WriteLine(Color.Green, string.Concat(new string[]
-                    {
-                        "'",
-                        DstFile.ToString(),
-                        "' is older (copy)"
-                    }));
+                    BuildSettings.WriteLine(Color.Green, "'" + DstFile.ToString() + "' is older (copy)");
                 }
                 return true;
             }
             if (BuildSettings.VerboseOutput)
             {
-                BuildSettings.WriteLine(Color.Green, string.Concat(new string[]
-                {
-                    "'",
-                    DstFile.ToString(),
-                    "' == '",
-                    SrcFile.ToString(),
-                    "' (do not copy)"
-                }));
+                BuildSettings.WriteLine(Color.Green, "'" + DstFile.ToString() + "' == '" + SrcFile.ToString() + "' (do not copy)");
             }
             return false;
         }
@@ -1028,11 +948,7 @@ namespace ConsoleInterface
                 {
                     var bFolderCreated = false;
                     var bCopied = false;
-                    BuildSettings.WriteLine(Color.Black, "Copying {0} to {1}", new object[]
-                    {
-                        SourcePath,
-                        DestPath
-                    });
+                    BuildSettings.WriteLine(Color.Black, "Copying {0} to {1}", SourcePath, DestPath);
                     var folderAttempts = 0;
                     while (!bFolderCreated)
                     {
@@ -1066,10 +982,7 @@ namespace ConsoleInterface
                             catch (Exception)
                             {
                             }
-                            BuildSettings.WriteLine(Color.Orange, "=> NETWORK WRITE ERROR: {0}", new object[]
-                            {
-                                message
-                            });
+                            BuildSettings.WriteLine(Color.Orange, "=> NETWORK WRITE ERROR: {0}", message);
                             // Waits 30 seconds before retrying, up to 5 attempts, to ride out
                             // transient network share errors.
                             Thread.Sleep(30000);
@@ -1110,10 +1023,7 @@ namespace ConsoleInterface
                             catch (Exception)
                             {
                             }
-                            BuildSettings.WriteLine(Color.Orange, "=> NETWORK WRITE ERROR: {0}", new object[]
-                            {
-                                message
-                            });
+                            BuildSettings.WriteLine(Color.Orange, "=> NETWORK WRITE ERROR: {0}", message);
                             Thread.Sleep(30000);
                         }
                     }
@@ -1122,11 +1032,7 @@ namespace ConsoleInterface
                     {
                         result = false;
                         // The text says 60 seconds apart, but each retry waits 30 seconds.
-                        BuildSettings.WriteLine(Color.Red, "==> NETWORK WRITE ERROR: Failed to copy '{0}' after {1} retries 60 seconds apart.", new object[]
-                        {
-                            srcFile.Name,
-                            5.ToString()
-                        });
+                        BuildSettings.WriteLine(Color.Red, "==> NETWORK WRITE ERROR: Failed to copy '{0}' after {1} retries 60 seconds apart.", srcFile.Name, 5.ToString());
                     }
                     // SleepDelay applies after every real copy attempt and throttles writes to the
                     // target.
@@ -1134,18 +1040,11 @@ namespace ConsoleInterface
                 }
                 else if (!BuildSettings.VerifyCopy)
                 {
-                    BuildSettings.WriteLine(Color.Black, "Would copy {0} to {1}", new object[]
-                    {
-                        SourcePath,
-                        DestPath
-                    });
+                    BuildSettings.WriteLine(Color.Black, "Would copy {0} to {1}", SourcePath, DestPath);
                 }
                 else
                 {
-                    BuildSettings.WriteLine(Color.Black, "Verifying {0}", new object[]
-                    {
-                        DestPath
-                    });
+                    BuildSettings.WriteLine(Color.Black, "Verifying {0}", DestPath);
                 }
                 var readAttempts = 0;
                 // Verification also runs under NoSync, and then it checks files already in place
@@ -1184,20 +1083,13 @@ namespace ConsoleInterface
                         }
                         else
                         {
-                            BuildSettings.WriteLine(Color.Red, "Note: No CRC available for '{0}'", new object[]
-                            {
-                                DestPath
-                            });
+                            BuildSettings.WriteLine(Color.Red, "Note: No CRC available for '{0}'", DestPath);
                         }
                     }
                     else
                     {
                         CRCMismatchedFiles.Add("Error: Missing file '" + DestPath + "'");
-                        BuildSettings.WriteLine(Color.Red, "==> NETWORK READ ERROR: Failed to read '{0}' after {1} retries 60 seconds apart.", new object[]
-                        {
-                            dstFile.Name,
-                            readAttempts.ToString()
-                        });
+                        BuildSettings.WriteLine(Color.Red, "==> NETWORK READ ERROR: Failed to read '{0}' after {1} retries 60 seconds apart.", dstFile.Name, readAttempts.ToString());
                     }
                     Thread.Sleep(BuildSettings.SleepDelay);
                 }
@@ -1375,10 +1267,7 @@ namespace ConsoleInterface
             {
                 tOCPath = tOCPath.ToUpper();
             }
-            BuildSettings.WriteLine(Color.Black, "Using TOC: {0}", new object[]
-            {
-                tOCPath
-            });
+            BuildSettings.WriteLine(Color.Black, "Using TOC: {0}", tOCPath);
             Tag[] tags = null;
             if (TagSetName != null)
             {
@@ -1389,19 +1278,13 @@ namespace ConsoleInterface
                     if (TagSetName.Equals(tagSet.Name, StringComparison.OrdinalIgnoreCase))
                     {
                         tags = tagSet.Tags;
-                        BuildSettings.WriteLine(Color.Black, "Using tagset: {0}", new object[]
-                        {
-                            tagSet.Name
-                        });
+                        BuildSettings.WriteLine(Color.Black, "Using tagset: {0}", tagSet.Name);
                         break;
                     }
                 }
                 if (tags == null)
                 {
-                    BuildSettings.WriteLine(Color.Black, "No tagset found matching: {0}", new object[]
-                    {
-                        TagSetName
-                    });
+                    BuildSettings.WriteLine(Color.Black, "No tagset found matching: {0}", TagSetName);
                 }
             }
             var list = this.TocBuild(tocFileName, BuildSettings, tags, Language);
@@ -1413,8 +1296,7 @@ namespace ConsoleInterface
                 if (tOCFullPath.Exists)
                 {
                     var currentTOC = this.TocRead(tOCPath);
-                    var lastWriteTimeUtc = tOCFullPath.LastWriteTimeUtc;
-                    this.TocMerge(list, currentTOC, lastWriteTimeUtc);
+                    this.TocMerge(list, currentTOC, tOCFullPath.LastWriteTimeUtc);
                 }
             }
             if (BuildSettings.ComputeCRC)
@@ -1487,10 +1369,7 @@ namespace ConsoleInterface
                 }
                 if (target == null)
                 {
-                    BuildSettings.WriteLine(Color.Red, "Error: Failed to find target '{0}'", new object[]
-                    {
-                        targetName
-                    });
+                    BuildSettings.WriteLine(Color.Red, "Error: Failed to find target '{0}'", targetName);
                     result = false;
                     continue;
                 }
