@@ -211,8 +211,8 @@ namespace ConsoleInterface
 					// The module handle is read before Dispose, because the platform object may
 					// not be usable afterwards; the DLL is freed only after the platform has
 					// released it.
-					IntPtr ModuleHandle = (IntPtr)CurrentPlatform.Module;
-					((IDisposable)CurrentPlatform).Dispose();
+					IntPtr ModuleHandle = CurrentPlatform.Module;
+					CurrentPlatform.Dispose();
 					if (ModuleHandle != IntPtr.Zero)
 					{
 						FreeLibrary(ModuleHandle);
@@ -628,7 +628,7 @@ namespace ConsoleInterface
 					{
 						mSocket.Close();
 					}
-					((IDisposable)mSocket).Dispose();
+					mSocket.Dispose();
 					mSocket = null;
 				}
 			
@@ -802,8 +802,6 @@ namespace ConsoleInterface
 			// Rebuilt on every call; CalcCRC relies on this table being filled first.
 			InitializeCRCTable();
 
-			SyncFileSocket CurrConnection = null;
-
 			foreach (TOCInfo TOCItem in TOC)
 			{
 				try
@@ -817,10 +815,9 @@ namespace ConsoleInterface
 
 						foreach (var Connection in Connections)
 						{  
-							CurrConnection = Connection;
-							CurrConnection.SendString("FILE");
-							CurrConnection.SendString(TOCItem.FileName);
-							CurrConnection.SendInt32(FileSize);
+							Connection.SendString("FILE");
+							Connection.SendString(TOCItem.FileName);
+							Connection.SendInt32(FileSize);
 						}
 						while (FileSize > 0)
 						{
@@ -847,9 +844,8 @@ namespace ConsoleInterface
 							}
 							foreach (SyncFileSocket Connection in Connections)
 							{   
-								CurrConnection = Connection;
 								// A send that does not start gets no completion to release its reference.
-								if (!CurrConnection.SendBytesAsync(buffer, NumBytesToSend) && buffer.Release() == 0)
+								if (!Connection.SendBytesAsync(buffer, NumBytesToSend) && buffer.Release() == 0)
 								{
 									mBufferPoolMgr.ReturnBuffer(buffer);
 								}
@@ -857,10 +853,9 @@ namespace ConsoleInterface
 						}
 						foreach (SyncFileSocket Connection in Connections)
 						{
-							CurrConnection = Connection;
 							// The checksum follows the data so the receiver can verify the file
 							// once all of its bytes have arrived.
-							CurrConnection.SendUInt32(ItemFileCRC);
+							Connection.SendUInt32(ItemFileCRC);
 						}
 					}
 				}

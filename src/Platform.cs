@@ -531,7 +531,6 @@ namespace ConsoleInterface
             }
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         private bool IsMatchingPlatform(FileGroup Group)
         {
             if (Group.Platform == null)
@@ -747,7 +746,6 @@ namespace ConsoleInterface
             return null;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         private bool PcInit(TOCSettings BuildSettings, List<string> TargetPaths)
         {
             bool result = false;
@@ -796,7 +794,6 @@ namespace ConsoleInterface
             return false;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         private bool PcSync(List<List<TOCInfo>> TOCList, TOCSettings BuildSettings)
         {
             List<string> targetPaths = new List<string>();
@@ -824,7 +821,6 @@ namespace ConsoleInterface
             return result;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         private bool PcRequireCopy(TOCSettings BuildSettings, FileInfo SrcFile, FileInfo DstFile)
         {
             if (!SrcFile.Exists)
@@ -874,8 +870,7 @@ namespace ConsoleInterface
             return false;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
-        private bool PcCopyFiles(TOCSettings BuildSettings, List<string> TargetPaths, List<List<TOCInfo>> TOCList, [MarshalAs(UnmanagedType.U1)] bool bDoSyncableFiles, ref long NumBytesPublished)
+        private bool PcCopyFiles(TOCSettings BuildSettings, List<string> TargetPaths, List<List<TOCInfo>> TOCList, bool bDoSyncableFiles, ref long NumBytesPublished)
         {
             Dictionary<string, string> copiedPaths = new Dictionary<string, string>();
             List<string> mismatchedFiles = new List<string>();
@@ -935,7 +930,6 @@ namespace ConsoleInterface
             return mismatchedFiles.Count == 0;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         private bool PcCopyFile(TOCSettings BuildSettings, List<string> CRCMismatchedFiles, string SourcePath, string DestPath, string SrcCRC)
         {
             var result = true;
@@ -1115,7 +1109,6 @@ namespace ConsoleInterface
             return stringBuilder.ToString();
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         private bool FilterFileName(string FileName, string Filter)
         {
             if (!Filter.Contains("*"))
@@ -1165,7 +1158,6 @@ namespace ConsoleInterface
             return partIndex == partCount && (bTrailingWildcard || charIndex == FileName.Length);
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         private bool FilterDirectory(string FullPath, string Filter)
         {
             string[] segments = FullPath.Split('/', '\\');
@@ -1310,12 +1302,10 @@ namespace ConsoleInterface
             return list;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public bool TargetSync(TOCSettings BuildSettings)
         {
             return this.TargetSync(BuildSettings, null, null, null);
         }
-        [return: MarshalAs(UnmanagedType.U1)]
         public bool TargetSync(TOCSettings BuildSettings, string TagSetName, SaveIsoDelegate SaveIso, SaveZipDelegate SaveZip)
         {
             bool result = true;
@@ -1351,7 +1341,6 @@ namespace ConsoleInterface
         /// Syncs the TOCs' sync entries to each target named in TargetsToSync; a name that no
         /// target has fails the sync, and the other targets are still synced.
         /// </summary>
-        [return: MarshalAs(UnmanagedType.U1)]
         private bool TargetSync(TOCSettings BuildSettings, List<List<TOCInfo>> TOCList)
         {
             var result = true;
@@ -1427,7 +1416,7 @@ namespace ConsoleInterface
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool bDisposing)
+        protected virtual void Dispose(bool bDisposing)
         {
             if (bDisposing)
             {
