@@ -21,35 +21,35 @@ namespace ConsoleInterface
 		}
 
 		/// <summary>
-		/// Returns false with OutPool null when all 1024 slices are out; it never allocates.
+		/// Returns false with OutBuffer null when all 1024 slices are out; it never allocates.
 		/// </summary>
-		public bool TryGetBuffer(ref Buffer OutPool)
+		public bool TryGetBuffer(ref Buffer OutBuffer)
 		{
 			bool Result = false;
-			OutPool = null;
+			OutBuffer = null;
 			lock (mBufferPool)
 			{
 				if (mBufferPool.Count > 0)
 				{
-					OutPool = mBufferPool.Pop();
+					OutBuffer = mBufferPool.Pop();
 					Result = true;
 				}
 			}
 			return Result;
 		}
-		public void ReturnBuffer(Buffer Pool)
+		public void ReturnBuffer(Buffer Buf)
 		{
 			// Ownership is decided by reference equality with this pool's backing array.
-			if (Pool.Array == mBuffer)
+			if (Buf.Array == mBuffer)
 			{
 				lock (mBufferPool)
 				{
-					mBufferPool.Push(Pool);
+					mBufferPool.Push(Buf);
 				}
 			}
 			else
 			{
-				throw new ArgumentException("Pool");
+				throw new ArgumentException("Buf");
 			}
 		}
 		/// <summary>

@@ -150,9 +150,9 @@ namespace ConsoleInterface
 		/// runs even if component disposal throws.
 		/// </summary>
 		[HandleProcessCorruptedStateExceptions()]
-		protected override void Dispose(bool WhoCares)
+		protected override void Dispose(bool bDisposing)
 		{
-			if (WhoCares)
+			if (bDisposing)
 			{
 				try
 				{

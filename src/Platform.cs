@@ -259,7 +259,7 @@ namespace ConsoleInterface
         {
             if (RootFolder == null)
             {
-                throw new ArgumentNullException("CurrentDir");
+                throw new ArgumentNullException("RootFolder");
             }
             string filename = SrcFile.FullName.Replace('/', '\\');
             // Turns an absolute path into one relative to the root folder, with a "..\\" prefix.
@@ -279,12 +279,12 @@ namespace ConsoleInterface
                 }
             }
             var uncompressedSize = 0;
-            var srcFilename = filename + MANIFEST_EXTENSION;
+            var manifestFilename = filename + MANIFEST_EXTENSION;
             // A sibling ".uncompressed_size" file supplies the uncompressed size as an integer on
             // its first line. If it is absent the size is 0.
-            if (File.Exists(srcFilename))
+            if (File.Exists(manifestFilename))
             {
-                var reader = File.OpenText(srcFilename);
+                var reader = File.OpenText(manifestFilename);
                 uncompressedSize = int.Parse(reader.ReadLine());
                 reader.Close();
             }
@@ -1254,12 +1254,12 @@ namespace ConsoleInterface
             {
                 tocFileName = string.Format("{0}TOC_{1}.txt", this.mType.ToString(), Language);
             }
-            var tOCPath = Path.Combine(Directory.GetCurrentDirectory(), string.Format("..\\{0}\\{1}", BuildSettings.GameName, tocFileName));
+            var tocPath = Path.Combine(Directory.GetCurrentDirectory(), string.Format("..\\{0}\\{1}", BuildSettings.GameName, tocFileName));
             if (BuildSettings.bCaseSensitiveFileSystem)
             {
-                tOCPath = tOCPath.ToUpper();
+                tocPath = tocPath.ToUpper();
             }
-            BuildSettings.WriteLine(Color.Black, "Using TOC: {0}", tOCPath);
+            BuildSettings.WriteLine(Color.Black, "Using TOC: {0}", tocPath);
             Tag[] tags = null;
             if (TagSetName != null)
             {
@@ -1284,11 +1284,11 @@ namespace ConsoleInterface
             // not hashed again.
             if (BuildSettings.MergeExistingCRC)
             {
-                var tOCFullPath = new FileInfo(tOCPath);
-                if (tOCFullPath.Exists)
+                var tocFile = new FileInfo(tocPath);
+                if (tocFile.Exists)
                 {
-                    var currentTOC = this.TocRead(tOCPath);
-                    this.TocMerge(list, currentTOC, tOCFullPath.LastWriteTimeUtc);
+                    var oldTOC = this.TocRead(tocPath);
+                    this.TocMerge(list, oldTOC, tocFile.LastWriteTimeUtc);
                 }
             }
             if (BuildSettings.ComputeCRC)
@@ -1297,7 +1297,7 @@ namespace ConsoleInterface
             }
             if (BuildSettings.GenerateTOC)
             {
-                this.TocWrite(list, tOCPath);
+                this.TocWrite(list, tocPath);
             }
             return list;
         }
