@@ -1103,8 +1103,7 @@ namespace ConsoleInterface
             StringBuilder stringBuilder = new StringBuilder(hash.Length << 1);
             for (int i = 0; i < hash.Length; i++)
             {
-                byte item = hash[i];
-                stringBuilder.Append(item.ToString("x2"));
+                stringBuilder.Append(hash[i].ToString("x2"));
             }
             return stringBuilder.ToString();
         }
